@@ -278,7 +278,7 @@ namespace FollowerTalk
         /// <summary>
         /// Shuts the window down and removes every patch made under this Harmony id.
         /// </summary>
-        private void OnDestroy() { window?.Shutdown(); harmony?.UnpatchSelf(); }
+        private void OnDestroy() { window?.Shutdown(); harmony?.UnpatchAll(harmony.Id); }
         internal void OpenTalk(Follower follower, interaction_FollowerInteraction heldInteraction, FollowerActivity activity) { StartCoroutine(OpenTalkAfterWheel(follower, heldInteraction, activity)); }
         private IEnumerator OpenTalkAfterWheel(Follower follower, interaction_FollowerInteraction heldInteraction, FollowerActivity activity)
         {

@@ -12,6 +12,7 @@ internal static class Program
 {
     private static void Main(string[] args)
     {
+        Frames.Reset();
         Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "example-config");
         Directory.CreateDirectory(Paths.ConfigPath);
         Cult.CreateDefault();

@@ -27,6 +27,7 @@ namespace StubHost
         /// <summary>Builds and shows the game's settings menu from the registered elements (again, if shown).</summary>
         public static void ShowSettingsMenu()
         {
+            Scene();
             if (settingsMenu != null) UnityEngine.Object.Destroy(settingsMenu.gameObject);
             settingsMenu = UISettingsMenuController.Create(CustomSettingsManager.SettingsElements);
             settingsMenu.Show(false);
@@ -76,6 +77,7 @@ namespace StubHost
         /// <summary>Opens the altar menu as the game's altar does: shown, OnEnable run, and Start run the first time.</summary>
         public static UIAltarMenuController OpenAltar()
         {
+            Scene();
             if (Interaction_TempleAltar.Instance == null) new GameObject("TempleAltar").AddComponent<Interaction_TempleAltar>();
             if (altarMenu == null) altarMenu = UIAltarMenuController.Create();
             altarMenu.Show(false);
@@ -92,6 +94,7 @@ namespace StubHost
         private static UIPrisonerMenuController OpenPrison(FollowerInfo followerInfo)
         {
             if (followerInfo == null) return null;
+            Scene();
             UIPrisonerMenuController menu = UIPrisonerMenuController.Create(followerInfo);
             menu.Show(false);
             return menu;
@@ -174,9 +177,11 @@ namespace StubHost
             LastNotificationError = null;
             I2.Loc.LocalizationManager.CurrentLanguageCode = "en";
             WorshipperData.Instance = WorshipperData.CreateDefault();
-            // The scene's UI manager, which handles Escape (pause menu).
-            _ = MonoSingleton<UIManager>.Instance;
+            Scene();
         }
+
+        /// <summary>Makes sure the scene has its UI manager, which handles Escape (menus, pause menu).</summary>
+        private static void Scene() { _ = MonoSingleton<UIManager>.Instance; }
 
         private static GameObject Entry(string entryText, out SettingsElement element)
         {

@@ -13,6 +13,7 @@ internal static class NativeSettingsLabels {
         ["Gemini model"] = "model.gemini",
         ["Reply language"] = "reply.language",
         ["Interface language"] = "ui.language",
+        ["Follower conflict"] = "conflict.mode",
         ["Settings"] = "settings.open"
     };
     static readonly Dictionary<string, TextMeshProUGUI> Labels = new Dictionary<string, TextMeshProUGUI>();

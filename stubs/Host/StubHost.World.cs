@@ -14,7 +14,7 @@ namespace StubHost
         public static readonly List<Follower> Followers = new List<Follower>();
 
         /// <summary>
-        /// The player, three followers (the third with a skin the skin data lacks), a save, a farm
+        /// The player, the scene's event system, three followers (the third with a skin the skin data lacks), a save, a farm
         /// station, a shrine, a tree and a meal, some items and the tithe and inspire doctrines.
         /// </summary>
         public static void CreateDefault()
@@ -23,6 +23,8 @@ namespace StubHost
             Player = new GameObject("Player").AddComponent<PlayerFarming>();
             PlayerFarming.Instance = Player;
             PlayerFarming.Location = FollowerLocation.Base;
+            // The scene's event system with its input module, which the game's UI takes input through.
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.StandaloneInputModule>().gameObject.AddComponent<UnityEngine.EventSystems.EventSystem>();
 
             AddFollower(1, "Mirel", "Deer", 62f, FollowerRole.Worshipper, FollowerTaskType.Pray,
                 new[] { FollowerTrait.TraitType.Faithful, FollowerTrait.TraitType.Industrious },

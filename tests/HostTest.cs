@@ -69,7 +69,7 @@ namespace FollowerTalk.Tests
             Assert.True(Frames.RunUntil(() => Convo.IsOpen && !Convo.Typing, 5f));
         }
 
-        /// <summary>Types a message, presses Return and waits until the reply is fully shown.</summary>
+        /// <summary>Types a message, presses Return and waits until the reply is fully shown, with its next arrow.</summary>
         protected static void Say(string message)
         {
             int before = RequestCount;
@@ -77,7 +77,7 @@ namespace FollowerTalk.Tests
             Frames.Step();
             Keyboard.Press(KeyCode.Return);
             Frames.Step();
-            Assert.True(Frames.RunUntil(() => RequestCount > before && !Convo.Typing && Convo.ShownText.Length > 0 && !Convo.ShownText.EndsWith("▌"), 10f));
+            Assert.True(Frames.RunUntil(() => RequestCount > before && !Convo.Typing && MMTools.MMConversation.mmConversation.NextArrowContainer.activeSelf, 10f));
             Frames.Run(0.2f);
         }
 

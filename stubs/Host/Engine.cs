@@ -502,8 +502,9 @@ namespace UnityEngine
                         if (!other.finished) { c.waitingOn = other; return; }
                         continue;
                     case AsyncOperation op:
-                        if (!op.isDone) { c.waitingOn = op; return; }
-                        continue;
+                        // As in the engine, a yielded operation is picked up at the next step, never
+                        // in the same call (a web request that answers at once must not finish mid-Update).
+                        c.waitingOn = op; return;
                     case WaitForSeconds w:
                         c.waitingOn = w; return;
                     case IEnumerator nested:

@@ -85,8 +85,13 @@ namespace StubHost
             return altarMenu;
         }
 
-        /// <summary>Opens the prisoner menu for this follower (null when it has no info).</summary>
-        public static UIPrisonerMenuController OpenPrison(Follower follower) => OpenPrison(follower?.Brain?.Info);
+        /// <summary>Opens the prisoner menu for this follower, put in prison first as the game's prison holds only
+        /// prisoners (null when it has no info).</summary>
+        public static UIPrisonerMenuController OpenPrison(Follower follower)
+        {
+            if (follower?.Brain?.Info != null && !DataManager.Instance.Followers_Imprisoned_IDs.Contains(follower.Brain.Info.ID)) Cult.Imprison(follower);
+            return OpenPrison(follower?.Brain?.Info);
+        }
 
         /// <summary>Opens the prisoner menu for the follower with this ID (null when none).</summary>
         public static UIPrisonerMenuController OpenPrison(int followerId) => OpenPrison(FollowerInfo.GetInfoByID(followerId));

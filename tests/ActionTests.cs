@@ -22,7 +22,7 @@ namespace FollowerTalk.Tests
         }
 
         [Fact]
-        public void FollowStopFollowAndCancelChangeWhetherTheFollowerFollowsTheLamb()
+        public void FollowStopFollowAndCancelChangeWhetherTheFollowerFollowsThePlayer()
         {
             Follower mirel = Follower("Mirel");
             Talk(mirel, "follow me");

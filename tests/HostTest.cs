@@ -20,7 +20,7 @@ namespace FollowerTalk.Tests
     /// </summary>
     public abstract class HostTest : IDisposable
     {
-        protected static readonly ProviderServer Server = StartServer();
+        protected static readonly ProviderServer Server = StartServer(null);
         protected readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "followertalk-" + Guid.NewGuid().ToString("N"));
         protected Plugin Plugin;
 
@@ -38,15 +38,21 @@ namespace FollowerTalk.Tests
 
         protected static string Endpoint => "http://127.0.0.1:" + Server.Port + "/v1";
 
-        private static ProviderServer StartServer()
+        /// <summary>Starts a provider stand-in on a free local port; a key makes it refuse any other.</summary>
+        protected static ProviderServer StartServer(string key)
+        {
+            ProviderServer server = new ProviderServer(FreePort(), key) { Print = false };
+            server.Start();
+            return server;
+        }
+
+        protected static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            ProviderServer server = new ProviderServer(port, null) { Print = false };
-            server.Start();
-            return server;
+            return port;
         }
 
         /// <summary>Starts the plug-in as the mod loader does, replacing a running one.</summary>

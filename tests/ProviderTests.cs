@@ -16,7 +16,7 @@ namespace FollowerTalk.Tests
     {
         private const string Key = "sk-test-key";
         private const string Marker = "Return only one JSON object matching this schema: ";
-        private static readonly ProviderServer Keyed = StartKeyed();
+        private static readonly ProviderServer Keyed = StartServer(Key);
         private static readonly Canned Fixed = new Canned();
 
         [Theory]
@@ -135,22 +135,6 @@ namespace FollowerTalk.Tests
             Keyboard.Press(KeyCode.Return);
             Frames.Step();
             Assert.True(Frames.RunUntil(() => Convo.Title != "You" && !Convo.Typing && Convo.ShownText.Length > 0, 10f));
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        private static ProviderServer StartKeyed()
-        {
-            var server = new ProviderServer(FreePort(), Key) { Print = false };
-            server.Start();
-            return server;
         }
 
         /// <summary>A provider-like listener that gives every request the same status and body, and counts them.</summary>

@@ -123,14 +123,11 @@ namespace FollowerTalk.Tests
             Assert.Equal(64f, mirel.Brain.Info.Faith);
         }
 
-        /// <summary>
-        /// Says the message and waits for the stand-in's answer to it: Say may return while the box
-        /// still shows the player's line, since a request counts once the stand-in receives it.
-        /// </summary>
+        /// <summary>Says the message and checks that the box shows the stand-in's answer to it.</summary>
         private static void Ask(string message)
         {
             Say(message);
-            Assert.True(Frames.RunUntil(() => Convo.ShownText == "You said: " + message && !Convo.Typing, 10f));
+            Assert.Equal("You said: " + message, Convo.ShownText);
         }
 
         /// <summary>Opens a talk, says the message and closes the talk with Return after the reply.</summary>

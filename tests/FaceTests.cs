@@ -1,3 +1,4 @@
+using System.Linq;
 using MMTools;
 using StubHost;
 using UnityEngine;
@@ -14,11 +15,13 @@ namespace FollowerTalk.Tests
             SendAndWaitForLetters("I am angry");
             Assert.Equal("Emotions/emotion-angry", Face("Mirel"));
             Assert.Equal("FollowerTalk/mouth", MouthTrack("Mirel"));
+            Assert.Equal(new[] { "  sound: event:/dialogue/talk playing, volume 1.00 (talk)" }, TalkSounds());
 
             Assert.True(Frames.RunUntil(() => !Convo.Typing, 10f));
             Press(KeyCode.Escape);
             Frames.Run(1f);
             Assert.False(Convo.IsOpen);
+            Assert.Empty(TalkSounds());
             Assert.Equal("Emotions/emotion-angry", Face("Mirel"));
 
             Cult.NextDay();
@@ -54,6 +57,9 @@ namespace FollowerTalk.Tests
             Say("Hello");
             Assert.Equal("FollowerTalk/mouth-closed", MouthTrack("Mirel"));
             Assert.Equal("Mouth/closed", Follower("Mirel").Spine.Skeleton.FindSlot("Mouth").AttachmentName);
+            Frames.Run(0.5f);
+            Assert.True(Convo.IsOpen);
+            Assert.Empty(TalkSounds());
         }
 
         [Fact]
@@ -97,6 +103,9 @@ namespace FollowerTalk.Tests
             Frames.Step();
             Assert.True(Frames.RunUntil(() => Convo.Title != "You" && Convo.Typing && Convo.ShownText.Length >= 3, 10f));
         }
+
+        /// <summary>The talk sounds still playing, as the conversation box describes them.</summary>
+        private static string[] TalkSounds() => Convo.Describe().Where(line => line.StartsWith("  sound:")).ToArray();
 
         private static string Face(string name) => Follower(name).Spine.AnimationState.GetCurrent(0)?.Animation.Name;
 

@@ -189,7 +189,7 @@ namespace FollowerTalk.Tests
             Converse(lines);
         }
 
-        /// <summary>Says the message and waits for the reply itself: HostTest.Say can return on the thinking dots.</summary>
+        /// <summary>Says each line, closing each reply with Return, and then closes the talk.</summary>
         private static void Converse(string[] lines)
         {
             foreach (string line in lines) { Say(line); Press(KeyCode.Return); }

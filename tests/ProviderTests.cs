@@ -63,6 +63,21 @@ namespace FollowerTalk.Tests
             Assert.Equal(Ui("api.error") + "401). Incorrect API key: [redacted]", Convo.ShownText);
         }
 
+        [Fact]
+        public void AProviderThatNeedsAKeyAsksForOneAndSendsNothingWithoutIt()
+        {
+            Redirect();
+            Plugin.Provider.Value = FollowerTalk.Plugin.Claude;
+            int before;
+            lock (Keyed.Requests) before = Keyed.Requests.Count;
+            OpenTalk(Follower("Mirel"));
+            Send("Hello");
+
+            Assert.Equal("Connection", Convo.Title);
+            Assert.Equal(Ui("key.required"), Convo.ShownText);
+            lock (Keyed.Requests) Assert.Equal(before, Keyed.Requests.Count);
+        }
+
         [Theory]
         [InlineData(503, 2)]
         [InlineData(400, 1)]

@@ -63,7 +63,7 @@ namespace FollowerTalk.Tests
             Frames.Run(0.2f);
             Assert.Contains("Настройки = off", Menus.Settings());
             Assert.Contains(Gui.Records, r => r.Text == "Настройки бесед");
-            Assert.False(Menus.ClickButton("Провайдер"));
+            Assert.True(src.UINavigator.UINavigatorNew.Instance.LockInput);
             RestartGame();
             Assert.Equal(Plugin.Gemini, Plugin.Provider.Value);
             Assert.Equal("may_leave", Plugin.ConflictMode.Value);
@@ -124,6 +124,15 @@ namespace FollowerTalk.Tests
             Click("Restore default");
             Click("Save");
             Assert.Equal("", Plugin.CustomPrompt.Value);
+
+            Field(0, "Answer in rhyme.");
+            Click("Save");
+            Press(KeyCode.Escape);
+            OpenTalk(Follower("Mirel"));
+            Say("hello");
+            Assert.Contains("Answer in rhyme.", LastRequest.Body);
+            Assert.Contains("Personal instructions for this follower: Mirel speaks in riddles.", LastRequest.Body);
+            Assert.DoesNotContain(ConversationApi.DefaultInstructions("en").Substring(0, 40), LastRequest.Body);
         }
 
         /// <summary>Starts the plug-in as a new game start does, with no settings entries registered yet.</summary>

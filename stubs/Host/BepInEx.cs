@@ -63,12 +63,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -104,7 +100,6 @@ namespace BepInEx.Configuration
         }
 
         public T DefaultValue { get; }
-        public event EventHandler SettingChanged;
 
         /// <summary>Setting a different value writes the file (the loader saves on every change).</summary>
         public T Value
@@ -114,7 +109,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }

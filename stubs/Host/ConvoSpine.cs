@@ -156,7 +156,7 @@ namespace Spine
         }
     }
 
-    /// <summary>Turns a bone, interpolating linearly between its keys (degrees added to the setup rotation).</summary>
+    /// <summary>A bone's rotation keys. The stand-in shows no bone rotation, so applying them poses nothing.</summary>
     public class RotateTimeline : Timeline, IBoneTimeline
     {
         public RotateTimeline(int frameCount)
@@ -175,20 +175,7 @@ namespace Spine
             Degrees[frame] = degrees;
         }
 
-        public override void Apply(Skeleton skeleton, float time)
-        {
-            if (BoneIndex < 0 || BoneIndex >= skeleton.Bones.Count) return;
-            int frame = FrameAt(Frames, time);
-            if (frame < 0) return;
-            float degrees = Degrees[frame];
-            if (frame + 1 < Frames.Length && Frames[frame + 1] > Frames[frame])
-            {
-                float t = (time - Frames[frame]) / (Frames[frame + 1] - Frames[frame]);
-                degrees += (Degrees[frame + 1] - Degrees[frame]) * t;
-            }
-            Bone bone = skeleton.Bones.Items[BoneIndex];
-            bone.Rotation = bone.Data.Rotation + degrees;
-        }
+        public override void Apply(Skeleton skeleton, float time) { }
     }
 
     public class Animation
@@ -218,25 +205,17 @@ namespace Spine
     {
         public AnimationStateData(SkeletonData skeletonData) { SkeletonData = skeletonData; }
         public SkeletonData SkeletonData { get; }
-        public float DefaultMix { get; set; }
     }
 
     /// <summary>An animation playing on one track.</summary>
     public class TrackEntry
     {
-        public int TrackIndex { get; internal set; }
         public Animation Animation { get; internal set; }
         public bool Loop { get; set; }
         public float TrackTime { get; set; }
         public float TimeScale { get; set; } = 1f;
         public float MixDuration { get; set; }
         public float Alpha { get; set; } = 1f;
-        public float Delay { get; set; }
-        /// <summary>The entry queued by AddAnimation to follow this one.</summary>
-        public TrackEntry Next { get; internal set; }
-
-        public float AnimationTime => Loop && Animation.Duration > 0f ? TrackTime % Animation.Duration : Math.Min(TrackTime, Animation.Duration);
-        public bool IsComplete => TrackTime >= Animation.Duration;
 
         public override string ToString() => Animation?.Name ?? "<none>";
     }
@@ -263,29 +242,9 @@ namespace Spine
         public TrackEntry SetAnimation(int trackIndex, Animation animation, bool loop)
         {
             if (animation == null) throw new ArgumentNullException(nameof(animation));
-            TrackEntry entry = NewEntry(trackIndex, animation, loop);
+            var entry = new TrackEntry { Animation = animation, Loop = loop };
             while (tracks.Count <= trackIndex) tracks.Add(null);
             tracks[trackIndex] = entry;
-            return entry;
-        }
-
-        public TrackEntry AddAnimation(int trackIndex, string animationName, bool loop, float delay)
-        {
-            Animation animation = Data.SkeletonData.FindAnimation(animationName);
-            if (animation == null) throw new ArgumentException("Animation not found: " + animationName, nameof(animationName));
-            return AddAnimation(trackIndex, animation, loop, delay);
-        }
-
-        /// <summary>Queues the animation after the last one on the track; it starts once that one has played
-        /// through (after the delay). An empty track starts it at once.</summary>
-        public TrackEntry AddAnimation(int trackIndex, Animation animation, bool loop, float delay)
-        {
-            TrackEntry last = GetCurrent(trackIndex);
-            if (last == null) return SetAnimation(trackIndex, animation, loop);
-            while (last.Next != null) last = last.Next;
-            TrackEntry entry = NewEntry(trackIndex, animation, loop);
-            entry.Delay = delay;
-            last.Next = entry;
             return entry;
         }
 
@@ -294,22 +253,12 @@ namespace Spine
             if (trackIndex >= 0 && trackIndex < tracks.Count) tracks[trackIndex] = null;
         }
 
-        public void ClearTracks() { tracks.Clear(); }
-
-        /// <summary>Advances every track by delta seconds (times each entry's time scale) and moves queued
-        /// entries in when the one before has played through.</summary>
+        /// <summary>Advances every track by delta seconds (times each entry's time scale).</summary>
         public void Update(float delta)
         {
             delta *= TimeScale;
-            for (int i = 0; i < tracks.Count; i++)
-            {
-                TrackEntry entry = tracks[i];
-                if (entry == null) continue;
-                entry.TrackTime += delta * entry.TimeScale;
-                TrackEntry next = entry.Next;
-                if (next != null && entry.TrackTime >= next.Delay + (entry.Loop ? 0f : entry.Animation.Duration))
-                    tracks[i] = next;
-            }
+            foreach (TrackEntry entry in tracks)
+                if (entry != null) entry.TrackTime += delta * entry.TimeScale;
         }
 
         /// <summary>Poses the skeleton: the setup pose first, then each track in order.</summary>
@@ -325,9 +274,6 @@ namespace Spine
             }
             return applied;
         }
-
-        private static TrackEntry NewEntry(int trackIndex, Animation animation, bool loop) =>
-            new TrackEntry { TrackIndex = trackIndex, Animation = animation, Loop = loop };
     }
 }
 

@@ -51,9 +51,7 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T[] FindObjectsOfType<T>() where T : Object => Registry.Find<T>(false);
 
@@ -139,9 +137,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-
-        public static GameObject Find(string name) => Registry.Objects.FirstOrDefault(g => Alive(g) && g.activeInHierarchy && g.name == name);
 
         internal void DestroyObject()
         {
@@ -185,16 +180,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; !ReferenceEquals(t, null); t = t.parentTransform)
-            {
-                T found = t.gameObject.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return default;
-        }
-
         private static void Collect<T>(Transform node, bool includeInactive, List<T> found)
         {
             if (!includeInactive && !node.gameObject.activeInHierarchy) return;
@@ -226,14 +211,11 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public Transform root => ReferenceEquals(parentTransform, null) ? this : parentTransform.root;
-        public int childCount => children.Count;
         public Vector3 position
         {
             get => ReferenceEquals(parentTransform, null) ? localPosition : parentTransform.position + localPosition;
             set => localPosition = ReferenceEquals(parentTransform, null) ? value : value - parentTransform.position;
         }
-        public Quaternion rotation { get => localRotation; set => localRotation = value; }
 
         public void SetParent(Transform parent) => SetParent(parent, true);
 
@@ -252,8 +234,6 @@ namespace UnityEngine
             if (wasActive != nowActive) Lifecycle.HierarchyActivationChanged(gameObject, nowActive);
         }
 
-        public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => ReferenceEquals(parentTransform, null) ? 0 : parentTransform.children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
             if (ReferenceEquals(parentTransform, null)) return;
@@ -261,8 +241,6 @@ namespace UnityEngine
             parentTransform.children.Insert(Math.Max(0, Math.Min(index, parentTransform.children.Count)), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public Transform Find(string name) => children.FirstOrDefault(c => c.name == name);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         /// <summary>Hands this transform's place, values and children to a replacement on the same object.</summary>
@@ -378,17 +356,10 @@ namespace UnityEngine
         public override bool keepWaiting => Time.realtimeSinceStartup < until - 1e-4f;
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float until;
-        public WaitForSeconds(float seconds) { until = Time.time + seconds; }
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         private volatile bool done;
         public bool isDone => done;
-        public float progress => done ? 1f : 0f;
         internal void Complete() { done = true; }
     }
 
@@ -465,9 +436,7 @@ namespace UnityEngine
             switch (c.waitingOn)
             {
                 case null: return true;
-                case Coroutine other: return other.finished;
                 case AsyncOperation op: return op.isDone;
-                case WaitForSeconds w: return Time.time >= w.until - 1e-4f;
                 default: return true;
             }
         }
@@ -498,15 +467,10 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case null: return;
-                    case Coroutine other:
-                        if (!other.finished) { c.waitingOn = other; return; }
-                        continue;
                     case AsyncOperation op:
                         // As in the engine, a yielded operation is picked up at the next step, never
                         // in the same call (a web request that answers at once must not finish mid-Update).
                         c.waitingOn = op; return;
-                    case WaitForSeconds w:
-                        c.waitingOn = w; return;
                     case IEnumerator nested:
                         c.stack.Push(nested);
                         continue;

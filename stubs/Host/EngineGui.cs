@@ -92,14 +92,8 @@ namespace UnityEngine
         }
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, text);
 
-        public static string TextField(Rect position, string text) => Field("TextField", position, text, -1, null);
-        public static string TextField(Rect position, string text, int maxLength) => Field("TextField", position, text, maxLength, null);
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => Field("TextField", position, text, maxLength, null);
-        public static string PasswordField(Rect position, string password, char maskChar) => Field("PasswordField", position, password, -1, maskChar);
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength) => Field("PasswordField", position, password, maxLength, maskChar);
         public static string PasswordField(Rect position, string password, char maskChar, int maxLength, GUIStyle style) => Field("PasswordField", position, password, maxLength, maskChar);
-        public static string TextArea(Rect position, string text) => Field("TextArea", position, text, -1, null);
-        public static string TextArea(Rect position, string text, int maxLength) => Field("TextArea", position, text, maxLength, null);
         public static string TextArea(Rect position, string text, int maxLength, GUIStyle style) => Field("TextArea", position, text, maxLength, null);
 
         private static string Field(string kind, Rect position, string text, int maxLength, char? mask)
@@ -124,7 +118,6 @@ namespace UnityEngine
 
         public static void SetNextControlName(string name) => StubHost.Gui.nextControlName = name;
         public static void FocusControl(string name) => StubHost.Gui.focused = name ?? "";
-        public static string GetNameOfFocusedControl() => StubHost.Gui.focused;
     }
 }
 

@@ -54,10 +54,7 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.UI
 {
-    public abstract class Graphic : EventSystems.UIBehaviour
-    {
-        public virtual Color color { get; set; } = Color.white;
-    }
+    public abstract class Graphic : EventSystems.UIBehaviour { }
 
     public abstract class MaskableGraphic : Graphic { }
 
@@ -66,19 +63,5 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
     }
 
-    public class Selectable : EventSystems.UIBehaviour
-    {
-        public bool interactable { get; set; } = true;
-    }
-
-    public class Button : Selectable
-    {
-        public class ButtonClickedEvent : Events.UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-    }
-
     public abstract class LayoutGroup : EventSystems.UIBehaviour { }
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 }

@@ -9,15 +9,7 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0, 0);
-        public static Vector2 one => new Vector2(1, 1);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public override bool Equals(object o) => o is Vector2 v && v == this;
+        public override bool Equals(object o) => o is Vector2 v && v.x == x && v.y == y;
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2;
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
@@ -32,10 +24,7 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
-        public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public override bool Equals(object o) => o is Vector3 v && v == this;
+        public override bool Equals(object o) => o is Vector3 v && v.x == x && v.y == y && v.z == z;
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2;
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
@@ -62,10 +51,7 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new Color(1, 1, 1, 1);
         public static Color black => new Color(0, 0, 0, 1);
-        public static Color clear => new Color(0, 0, 0, 0);
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
-        public override bool Equals(object o) => o is Color c && c == this;
+        public override bool Equals(object o) => o is Color c && c.r == r && c.g == g && c.b == b && c.a == a;
         public override int GetHashCode() => r.GetHashCode() ^ g.GetHashCode() << 2 ^ b.GetHashCode() >> 2 ^ a.GetHashCode() >> 1;
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
@@ -74,12 +60,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
-        public Vector2 position => new Vector2(x, y);
-        public Vector2 size => new Vector2(width, height);
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -95,18 +75,14 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int f) => Math.Abs(f);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     }
 
     public static class Time
@@ -147,7 +123,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => down.Contains(key);
-        public static bool anyKeyDown => down.Count > 0 || typed.Length > 0;
         public static string inputString => typed;
     }
 
@@ -169,13 +144,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Registry.Find<T>(true);
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
-    }
-
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
 
@@ -194,15 +162,12 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat;
+            this.width = width; this.height = height;
             pixels = new Color[width * height];
         }
 
-        public TextureFormat format { get; }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
     }
 
@@ -215,7 +180,5 @@ namespace UnityEngine
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         internal byte[] bytes = new byte[0];
-        public byte[] data => bytes;
         public string text => Encoding.UTF8.GetString(bytes);
         public void Dispose() { }
     }
@@ -58,7 +57,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
         public string error { get; private set; }
-        public bool isDone => operation != null && operation.isDone;
 
         public void SetRequestHeader(string name, string value) => headers.Add(new KeyValuePair<string, string>(name, value));
 
@@ -131,8 +129,6 @@ namespace UnityEngine.Networking
         }
 
         private volatile bool disposed;
-
-        public void Abort() { cancel?.Cancel(); }
 
         public void Dispose()
         {

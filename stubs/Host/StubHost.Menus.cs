@@ -93,9 +93,6 @@ namespace StubHost
             return OpenPrison(follower?.Brain?.Info);
         }
 
-        /// <summary>Opens the prisoner menu for the follower with this ID (null when none).</summary>
-        public static UIPrisonerMenuController OpenPrison(int followerId) => OpenPrison(FollowerInfo.GetInfoByID(followerId));
-
         private static UIPrisonerMenuController OpenPrison(FollowerInfo followerInfo)
         {
             if (followerInfo == null) return null;

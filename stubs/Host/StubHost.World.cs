@@ -135,9 +135,6 @@ namespace StubHost
             return type.HasValue ? Build(type.Value) : null;
         }
 
-        /// <summary>The structures of this type standing at the base.</summary>
-        public static int Count(StructureBrain.TYPES type) => StructureManager.Structures.Count(structure => structure.Data.Type == type);
-
         /// <summary>A new day: the day index rises and the daily flags (tithe, blessing, inspiration, petting, drunk) reset.</summary>
         public static void NextDay()
         {

@@ -22,12 +22,10 @@ public static class SimulationManager
     internal static void Reset() { IsPaused = false; }
 }
 
+/// <summary>The game's conversation camera and letterbox; the stand-in shows neither.</summary>
 public class GameManager : MonoBehaviour
 {
     private static GameManager instance;
-    public bool InConversation { get; private set; }
-    public GameObject CameraTarget { get; private set; }
-    public float CameraZoom { get; private set; }
 
     public static GameManager GetInstance()
     {
@@ -35,22 +33,11 @@ public class GameManager : MonoBehaviour
         return instance;
     }
 
-    public void OnConversationNew(bool SnapLetterBox = true, bool ShowLetterBox = true)
-    {
-        InConversation = true;
-    }
+    public void OnConversationNew(bool SnapLetterBox = true, bool ShowLetterBox = true) { }
 
-    public void OnConversationNext(GameObject Spokesperson, float Zoom = 8f)
-    {
-        CameraTarget = Spokesperson;
-        CameraZoom = Zoom;
-    }
+    public void OnConversationNext(GameObject Spokesperson, float Zoom = 8f) { }
 
-    public void OnConversationEnd(bool SetPlayerToIdle = true, bool ShowHUD = true)
-    {
-        InConversation = false;
-        CameraTarget = null;
-    }
+    public void OnConversationEnd(bool SetPlayerToIdle = true, bool ShowHUD = true) { }
 }
 
 public class PlayerFarming : MonoBehaviour

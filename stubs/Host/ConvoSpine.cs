@@ -30,10 +30,9 @@ namespace Spine
 
     public class BoneData
     {
-        public BoneData(int index, string name, float rotation) { Index = index; Name = name; Rotation = rotation; }
+        public BoneData(int index, string name) { Index = index; Name = name; }
         public int Index { get; }
         public string Name { get; }
-        public float Rotation { get; }
     }
 
     public class SlotData
@@ -72,10 +71,10 @@ namespace Spine
 
     public class Bone
     {
-        public Bone(BoneData data) { Data = data; Rotation = data.Rotation; }
+        public Bone(BoneData data) { Data = data; }
         public BoneData Data { get; }
-        public float Rotation { get; set; }
-        public void SetToSetupPose() { Rotation = Data.Rotation; }
+        /// <summary>The stand-in keeps no bone pose, so there is nothing to reset.</summary>
+        public void SetToSetupPose() { }
     }
 
     public class Slot
@@ -100,9 +99,7 @@ namespace Spine
         public ExposedList<Bone> Bones { get; } = new ExposedList<Bone>();
         public ExposedList<Slot> Slots { get; } = new ExposedList<Slot>();
 
-        public void SetToSetupPose() { SetBonesToSetupPose(); SetSlotsToSetupPose(); }
-        public void SetBonesToSetupPose() { foreach (Bone bone in Bones) bone.SetToSetupPose(); }
-        public void SetSlotsToSetupPose() { foreach (Slot slot in Slots) slot.SetToSetupPose(); }
+        public void SetToSetupPose() { foreach (Slot slot in Slots) slot.SetToSetupPose(); }
 
         public Slot FindSlot(string slotName)
         {
@@ -156,25 +153,10 @@ namespace Spine
         }
     }
 
-    /// <summary>A bone's rotation keys. The stand-in shows no bone rotation, so applying them poses nothing.</summary>
+    /// <summary>Turns a bone. The stand-in shows no bone rotation, so it keeps no keys and poses nothing.</summary>
     public class RotateTimeline : Timeline, IBoneTimeline
     {
-        public RotateTimeline(int frameCount)
-        {
-            Frames = new float[frameCount];
-            Degrees = new float[frameCount];
-        }
-
         public int BoneIndex { get; set; }
-        public float[] Frames { get; }
-        public float[] Degrees { get; }
-
-        public void SetFrame(int frame, float time, float degrees)
-        {
-            Frames[frame] = time;
-            Degrees[frame] = degrees;
-        }
-
         public override void Apply(Skeleton skeleton, float time) { }
     }
 

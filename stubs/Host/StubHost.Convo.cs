@@ -67,7 +67,7 @@ namespace StubHost
     }
 
     /// <summary>The small skeleton every follower has: a body, eyes and a mouth slot, the
-    /// "Conversations/talk-nice1" clip (mouth, jaw, head and eyes keys) and the "Emotions/emotion-*" faces.</summary>
+    /// "Conversations/talk-nice1" clip (mouth and eyes keys, jaw and head timelines) and the "Emotions/emotion-*" faces.</summary>
     public static class FollowerSkeleton
     {
         public static readonly string[] Faces = { "normal", "happy", "unhappy", "angry", "scared", "dissenter" };
@@ -112,12 +112,8 @@ namespace StubHost
             mouthKeys.SetFrame(2, 0.3f, "Mouth/talk-open");
             mouthKeys.SetFrame(3, 0.45f, "Mouth/talk-half");
             talk.Add(mouthKeys);
-            var jawKeys = new RotateTimeline(5) { BoneIndex = jaw.Index };
-            for (int i = 0; i < 5; i++) jawKeys.SetFrame(i, i * 0.15f, i % 2 == 1 ? -6f : 0f);
-            talk.Add(jawKeys);
-            var headKeys = new RotateTimeline(3) { BoneIndex = head.Index };
-            headKeys.SetFrame(0, 0f, 0f); headKeys.SetFrame(1, 0.3f, 4f); headKeys.SetFrame(2, 0.6f, 0f);
-            talk.Add(headKeys);
+            talk.Add(new RotateTimeline { BoneIndex = jaw.Index });
+            talk.Add(new RotateTimeline { BoneIndex = head.Index });
             var eyeKeys = new AttachmentTimeline(1) { SlotIndex = eyes };
             eyeKeys.SetFrame(0, 0f, "Eyes/happy");
             talk.Add(eyeKeys);
@@ -139,7 +135,7 @@ namespace StubHost
 
         private static BoneData Bone(SkeletonData skeleton, string name)
         {
-            var bone = new BoneData(skeleton.Bones.Count, name, 0f);
+            var bone = new BoneData(skeleton.Bones.Count, name);
             skeleton.Bones.Add(bone);
             return bone;
         }

@@ -95,7 +95,7 @@ namespace FollowerTalk
         private static bool HasProtectedTask(Follower follower)
         {
             FollowerTaskType task = follower.Brain.CurrentTaskType;
-            return task == FollowerTaskType.Idle || task == FollowerTaskType.Sleep
+            return task == FollowerTaskType.Sleep
                 || task == FollowerTaskType.SleepBedRest
                 || task == FollowerTaskType.Sit
                 || task == FollowerTaskType.AI_Preach

@@ -235,6 +235,7 @@ namespace FollowerTalk
             heldInteraction = null;
             pendingAction = null;
             pendingDeparture = false;
+            waiting = false;
             session++;
             try { native.Close(); }
             finally

@@ -23,6 +23,9 @@ namespace FollowerTalk.Tests
             Assert.False(Convo.IsOpen);
             Assert.Empty(TalkSounds());
             Assert.Equal("Emotions/emotion-angry", Face("Mirel"));
+            Follower("Mirel").Brain.HardSwapToTask(new FollowerTask(FollowerTaskType.Idle));
+            Frames.Run(1f);
+            Assert.Equal("Emotions/emotion-angry", Face("Mirel"));
 
             Cult.NextDay();
             Frames.Run(1f);

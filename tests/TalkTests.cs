@@ -79,6 +79,20 @@ namespace FollowerTalk.Tests
             Assert.Contains("simulation running", Cult.Status(mirel));
             Assert.Null(UIManager.GetActiveMenu<UIPauseMenuController>());
             Assert.Equal(2, Plugin.Memory.History(mirel).Count);
+
+            // Escape while the reply is still on its way: the next talk still takes messages.
+            OpenTalk(mirel);
+            lock (Server.Requests)
+            {
+                Keyboard.Type("Wait");
+                Frames.Step();
+                Press(KeyCode.Return);
+                Press(KeyCode.Escape);
+            }
+            Frames.Run(0.5f);
+            OpenTalk(Follower("Tobbin"));
+            Say("Hello");
+            Assert.Equal("You said: Hello", Convo.ShownText);
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-#nullable disable
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +24,7 @@ internal static class AltarAnnouncementMenu
         // Each controller gets at most one added button, so repeat calls for the same menu change
         // nothing.
         if (!__instance || Buttons.ContainsKey(__instance)) return;
-        var originals = ButtonFields.Select(name => AccessTools.Field(typeof(UIAltarMenuController), name)?.GetValue(__instance)).OfType<MMButton>().Where(button => button).Cast<MMButton>().ToList();
+        var originals = ButtonFields.Select(name => AccessTools.Field(typeof(UIAltarMenuController), name)?.GetValue(__instance)).OfType<MMButton>().Where(button => button).ToList();
         // All five buttons must resolve; otherwise the menu is left untouched rather than reflowed
         // with gaps.
         if (originals.Count != ButtonFields.Length) return;
@@ -105,7 +104,7 @@ internal static class AltarAnnouncementMenu
         var texture = new Texture2D(64, 64, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
         // Unset entries stay default (0,0,0,0), leaving the background transparent.
         var pixels = new Color[64 * 64];
-        var ink = new Color(1E+00F, 9.4E-01F, 7.7E-01F);
+        var ink = new Color(1f, 0.94f, 0.77f);
         void Dot(int x, int y, int radius)
         {
             for (int dy = -radius; dy <= radius; dy++)
@@ -136,6 +135,6 @@ internal static class AltarAnnouncementMenu
         Line(42, 39, 49, 44);
         texture.SetPixels(pixels);
         texture.Apply();
-        return Sprite.Create(texture, new Rect(0, 0, 64, 64), new Vector2(.5F, .5F), 64);
+        return Sprite.Create(texture, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f), 64);
     }
 }

@@ -79,7 +79,7 @@ namespace FollowerTalk
             JArray turns = state["turns"] as JArray ?? new JArray();
             // A player line that got no reply is replaced by the next player line, so two player
             // turns are never stored in a row.
-            if (player && turns.Count > 0 && (bool)(turns.Last["player"] != null && turns.Last["player"].Value<bool>()))
+            if (player && turns.Count > 0 && turns.Last["player"] != null && turns.Last["player"].Value<bool>())
                 turns.RemoveAt(turns.Count - 1);
             turns.Add(new JObject { ["player"] = player, ["text"] = text.Trim() });
             // After a player line, one extra turn is kept so it survives beside ten earlier turns.

@@ -189,13 +189,13 @@ namespace FollowerTalk
             {
                 if (request == "build_lumberyard")
                 {
-                    System.Collections.Generic.List<Structures_LumberjackStation> stations = new System.Collections.Generic.List<Structures_LumberjackStation>();
+                    List<Structures_LumberjackStation> stations = new List<Structures_LumberjackStation>();
                     StructureManager.TryGetAllStructuresOfType<Structures_LumberjackStation>(ref stations, FollowerLocation.Base);
                     return stations.Count(station => station != null && station.Data != null);
                 }
                 if (request == "build_farm_station")
                 {
-                    System.Collections.Generic.List<Structures_FarmerStation> stations = new System.Collections.Generic.List<Structures_FarmerStation>();
+                    List<Structures_FarmerStation> stations = new List<Structures_FarmerStation>();
                     StructureManager.TryGetAllStructuresOfType<Structures_FarmerStation>(ref stations, FollowerLocation.Base);
                     return stations.Count(station => station != null && station.Data != null);
                 }

@@ -359,8 +359,8 @@ namespace FollowerTalk
             // Position is set one before the new entry's index, and then the private ShowNextLine
             // is invoked to present that entry. If the reflection lookup found nothing, the
             // null-conditional call skips the switch.
-            MMTools.MMConversation.Position = currentEntryIndex - 1;
-            ShowNextLine?.Invoke(MMTools.MMConversation.mmConversation, new object[] { true });
+            MMConversation.Position = currentEntryIndex - 1;
+            ShowNextLine?.Invoke(MMConversation.mmConversation, new object[] { true });
         }
 
         private void StartNextTurn()
@@ -379,8 +379,8 @@ namespace FollowerTalk
                 Zoom = ConversationZoom,
             };
             conversation.Entries.Add(entry);
-            MMTools.MMConversation.Position = currentEntryIndex - 1;
-            ShowNextLine?.Invoke(MMTools.MMConversation.mmConversation, new object[] { true });
+            MMConversation.Position = currentEntryIndex - 1;
+            ShowNextLine?.Invoke(MMConversation.mmConversation, new object[] { true });
             RenderDraft();
             MMConversation.mmConversation.NextArrowContainer.SetActive(false);
         }
@@ -437,7 +437,7 @@ namespace FollowerTalk
             if (!IsCurrent() || TalkSoundInstance == null) return;
             try
             {
-                MMTools.MMConversation dialogue = MMTools.MMConversation.mmConversation;
+                MMConversation dialogue = MMConversation.mmConversation;
                 object value = TalkSoundInstance.GetValue(dialogue);
                 if (value is FMOD.Studio.EventInstance sound && sound.isValid())
                 {

@@ -305,7 +305,7 @@ namespace FollowerTalk
                 UIFollowerInteractionWheelOverlayController wheel = Lamb.UI.UIManager.GetActiveMenu<UIFollowerInteractionWheelOverlayController>();
                 if (wheel != null) wheel.Hide(false);
                 // Resume runs one frame after both have closed.
-                if (wheel == null && MMTools.MMConversation.CURRENT_CONVERSATION == null) { yield return null; resume(); yield break; }
+                if (wheel == null && MMConversation.CURRENT_CONVERSATION == null) { yield return null; resume(); yield break; }
                 yield return new WaitForSecondsRealtime(0.1f);
             }
             Logger.LogWarning("Native interaction remained open; conversation was not overlaid.");
@@ -379,7 +379,7 @@ namespace FollowerTalk
                 // The fallback takes the first entry of the first character that has both a named
                 // skin and a colour set. Traits must be non-null to pass the acceptance check
                 // above, so a null list is replaced with an empty one.
-                fallback.SkinName = candidate.Skin[0].Skin; fallback.SkinVariation = 0; fallback.SkinColour = 0; if (fallback.Traits == null) fallback.Traits = new System.Collections.Generic.List<FollowerTrait.TraitType>();
+                fallback.SkinName = candidate.Skin[0].Skin; fallback.SkinVariation = 0; fallback.SkinColour = 0; if (fallback.Traits == null) fallback.Traits = new List<FollowerTrait.TraitType>();
                 Instance.Logger.LogWarning("Relationship notification used a fallback portrait for follower " + info.ID + ".");
                 return fallback;
             }

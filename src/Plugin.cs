@@ -78,7 +78,7 @@ namespace FollowerTalk
         internal FollowerRequests Requests { get; private set; }
         internal FollowerFaith Faith { get; private set; }
         internal FollowerMemory Memory { get; private set; }
-        private COTL_API.CustomSettings.Elements.Toggle keyEditorToggle;
+        private COTL_API.CustomSettings.Elements.Toggle settingsToggle;
         private COTL_API.CustomSettings.Elements.HorizontalSelector providerSelector;
         private COTL_API.CustomSettings.Elements.HorizontalSelector openAiModelSelector, geminiModelSelector;
         private COTL_API.CustomSettings.Elements.HorizontalSelector replyLanguageSelector;
@@ -182,7 +182,7 @@ namespace FollowerTalk
             );
             // The toggle works as a button. Turning it on opens the settings window and flips it
             // straight back off. If that reset calls back, the disabled branch returns at once.
-            keyEditorToggle = CustomSettingsManager.AddToggle("Conversations", "Settings", false, (bool enabled) => { if (!enabled) return; if (keyEditorToggle != null) keyEditorToggle.Value = false; window.OpenSettings(); });
+            settingsToggle = CustomSettingsManager.AddToggle("Conversations", "Settings", false, (bool enabled) => { if (!enabled) return; if (settingsToggle != null) settingsToggle.Value = false; window.OpenSettings(); });
             RefreshSettingsLanguage();
             CustomFollowerCommandManager.Add(new TalkCommand());
             Logger.LogInfo("Follower conversation command registered.");
@@ -235,7 +235,7 @@ namespace FollowerTalk
             if (replyLanguageSelector != null) { replyLanguageSelector.Category = category; replyLanguageSelector.Text = UiText.Get(locale, "reply.language"); replyLanguageSelector.Options = ReplyLanguageNames(); replyLanguageSelector.Value = replyLanguageSelector.Options[Array.IndexOf(ReplyLanguageModes, LanguageMode.Value)]; }
             if (uiLanguageSelector != null) { uiLanguageSelector.Category = category; uiLanguageSelector.Text = UiText.Get(locale, "ui.language"); uiLanguageSelector.Options = UiLanguageNames(); uiLanguageSelector.Value = uiLanguageSelector.Options[Array.IndexOf(UiText.Languages, UiLanguageMode.Value)]; }
             if (conflictSelector != null) { conflictSelector.Category = category; conflictSelector.Text = UiText.Get(locale, "conflict.mode"); conflictSelector.Options = ConflictModeNames(); conflictSelector.Value = conflictSelector.Options[Array.IndexOf(FollowerConflictRules.Modes, ConflictMode.Value)]; }
-            if (keyEditorToggle != null) { keyEditorToggle.Category = category; keyEditorToggle.Text = UiText.Get(locale, "settings.open"); }
+            if (settingsToggle != null) { settingsToggle.Category = category; settingsToggle.Text = UiText.Get(locale, "settings.open"); }
         }
 
         private string[] ReplyLanguageNames() { return new[] { UiText.Get(UiLanguage, "auto"), "Русский", "English" }; }
